@@ -45,10 +45,11 @@ namespace ConsoleApp1
             Console.WriteLine("======================================================================");
             Console.WriteLine();
 
-            ExtractBinaries();
-            // Other adb processes are stopped so that the extracted binary runs its own server
-            // instead of talking to a different copy.
+            // Other adb processes are stopped first, so that none holds the files about to be
+            // extracted and the extracted binary runs its own server instead of talking to a
+            // different copy.
             KillOtherAdb();
+            ExtractBinaries();
             CheckDevice();
 
             var path = GetAndromeda();
@@ -68,7 +69,7 @@ namespace ConsoleApp1
             try
             {
                 // The DLLs are written next to adb.exe because it loads them from its own folder.
-                // A failure here, for example when an adb process still has the files open, ends
+                // A failure here, for example when another program still has the files open, ends
                 // the program.
                 File.WriteAllBytes(AdbPath, Resources.adb);
                 File.WriteAllBytes(Path.GetTempPath() + "\\AdbWinApi.dll", Resources.AdbWinApi);
@@ -241,13 +242,20 @@ namespace ConsoleApp1
         private static void KillAdb()
         {
             AdbStartInfo.Arguments = " kill-server";
-            using (var adbProcess = Process.Start(AdbStartInfo))
+            try
             {
-                adbProcess.WaitForExit();
-                if (adbProcess.ExitCode != 0)
+                using (var adbProcess = Process.Start(AdbStartInfo))
                 {
-                    Console.WriteLine("INFO: You may need to reboot your PC.");
+                    adbProcess.WaitForExit();
+                    if (adbProcess.ExitCode != 0)
+                    {
+                        Console.WriteLine("INFO: You may need to reboot your PC.");
+                    }
                 }
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+                // adb could not be started, as after a failed extraction, so no server of ours runs.
             }
 
 
@@ -268,6 +276,8 @@ namespace ConsoleApp1
                 // We’ll terminate them to use our own binary instead
                 // If the user has other version, he can restart adb server later using their binary.
                 adbProcess.Kill();
+                // Kill returns before the process has ended, and until then it holds its files.
+                adbProcess.WaitForExit();
             }
         }
     }
